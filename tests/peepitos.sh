@@ -6,12 +6,14 @@ cd "$(dirname "$0")/.." || exit 1
 RAIZ=$PWD
 dotnet build src -nologo -v q || exit 1
 EXE=$RAIZ/src/bin/Debug/net48/Peepitos.exe
-export PATH="$RAIZ/stubs:$RAIZ/.tools:$PATH" MONO_PATH=$RAIZ/src/bin/Debug/net48 DISPLAY=:${PANTALLA:-77}
+export PATH="$RAIZ/stubs:$RAIZ/.tools:$PATH" MONO_PATH=$RAIZ/src/bin/Debug/net48 DISPLAY=:77
 unset XDG_DATA_HOME
 
 Xvfb "$DISPLAY" -noreset -screen 0 1024x768x24 >/dev/null 2>&1 & XVFB=$!
 SERVIDOR=
-trap 'kill $XVFB $SERVIDOR 2>/dev/null' EXIT
+# Todo lo temporal, tambien las copias que deja --desinstalar, va a una carpeta que borro al final.
+export TMPDIR; TMPDIR=$(mktemp -d)
+trap 'kill $XVFB $SERVIDOR 2>/dev/null; rm -rf "$TMPDIR"' EXIT
 until xdotool getmouselocation >/dev/null 2>&1; do sleep 0.2; done
 
 pasados=0; fallados=0
