@@ -9,13 +9,6 @@ EXE=$RAIZ/src/bin/Debug/net48/Peepitos.exe
 export PATH="$RAIZ/stubs:$RAIZ/.tools:$PATH" MONO_PATH=$RAIZ/src/bin/Debug/net48 DISPLAY=:77
 unset XDG_DATA_HOME
 
-Xvfb "$DISPLAY" -noreset -screen 0 1024x768x24 >/dev/null 2>&1 & XVFB=$!
-SERVIDOR=
-# Todo lo temporal, tambien las copias que deja --desinstalar, va a una carpeta que borro al final.
-export TMPDIR; TMPDIR=$(mktemp -d)
-trap 'kill $XVFB $SERVIDOR 2>/dev/null; rm -rf "$TMPDIR"' EXIT
-until xdotool getmouselocation >/dev/null 2>&1; do sleep 0.2; done
-
 pasados=0; fallados=0
 prueba() {  # prueba NOMBRE CONDICION...
     local nombre=$1; shift
@@ -51,6 +44,13 @@ parar_juego() {  # el juego lo abre Peepitos; lo paro por el pid que apunto
     done
     rm -f "$HOME/juego.txt"
 }
+
+Xvfb "$DISPLAY" -noreset -screen 0 1024x768x24 >/dev/null 2>&1 & XVFB=$!
+SERVIDOR=
+# Todo lo temporal, tambien las copias que deja --desinstalar, va a una carpeta que borro al final.
+export TMPDIR; TMPDIR=$(mktemp -d)
+trap 'kill $XVFB $SERVIDOR 2>/dev/null; rm -rf "$TMPDIR"' EXIT
+esperar 'xdotool getmouselocation >/dev/null 2>&1'
 
 nuevo; correr "$EXE" --ayuda
 prueba "un recado que no conozco muestra la ayuda y sale con 0" [ $codigo = 0 -a $cajas = 1 ]
