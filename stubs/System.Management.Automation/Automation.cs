@@ -137,18 +137,19 @@ namespace System.Management.Automation
 
         public PowerShell AddParameter(string name, object value)
         {
-            string v = value is bool ? ((bool)value ? "$true" : "$false") : "(Desde64 '" + Base64(Convert.ToString(value)) + "')";
-            parametros.Append("$p[(Desde64 '" + Base64(name) + "')] = " + v + "\n");
+            string v = value is bool ? ((bool)value ? "$true" : "$false") : Texto(Convert.ToString(value));
+            parametros.Append("$p[" + Texto(name) + "] = " + v + "\n");
             return this;
         }
 
-        private static string Base64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")); }
+        /// <summary>El texto como expresion de PowerShell que lo devuelve tal cual.</summary>
+        private static string Texto(string s) { return "(Desde64 '" + Convert.ToBase64String(Encoding.UTF8.GetBytes(s ?? "")) + "')"; }
 
         public void Invoke()
         {
             // Con useLocalScope va en un ambito propio (&); sin el, en el de la sesion (.).
             string envoltorio = Envoltorio.Replace("<PARAMETROS>", parametros.ToString())
-                .Replace("<LLAMADA>", (local ? "& " : ". ") + "(Desde64 '" + Base64(comando) + "')");
+                .Replace("<LLAMADA>", (local ? "& " : ". ") + Texto(comando));
             string args = "-NoProfile -NonInteractive -OutputFormat Text"
                 + (Runspace.Sesion.ExecutionPolicy == Microsoft.PowerShell.ExecutionPolicy.Bypass ? " -ExecutionPolicy Bypass" : "")
                 + " -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(envoltorio));
