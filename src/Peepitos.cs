@@ -17,7 +17,6 @@ namespace Peepitos
     {
         public string Nombre;
         public object Valor;
-        public Par() {}
     }
 
     internal static class Programa
