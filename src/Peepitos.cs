@@ -24,7 +24,7 @@ namespace Peepitos
         private const string Titulo = "Peepitos Forever";
 
         private static string ExePath = Assembly.GetExecutingAssembly().Location;
-        private static string ExeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        private static string ExeDir = Path.GetDirectoryName(ExePath);
 
         // --- Dónde deja Peepitos sus datos: lo que diga PEEPITOS_DATOS o, si no, la
         //     carpeta de siempre dentro de LocalAppData.
