@@ -202,10 +202,6 @@ namespace Peepitos
                 rs.ThreadOptions = PSThreadOptions.ReuseThread;
                 rs.Open();
 
-                // Los mensajes (Write-Information) los saco aqui en vivo, para que la
-                // ventanita de "Instalando Peepitos" vaya contando lo que pasa.
-                EventHandler<DataAddedEventArgs> onInfo = null;
-
                 using (PowerShell ps = PowerShell.Create()) {
                     ps.Runspace = rs;
                     // The second argument runs the script in its own local scope.
@@ -216,16 +212,17 @@ namespace Peepitos
                         else ps.AddParameter(p.Nombre, p.Valor);
                     }
 
-                    if (info != null || onInfo == null) {
-                        onInfo = (s, e) => {
+                    // Los mensajes (Write-Information) los saco aqui en vivo, para que la
+                    // ventanita de "Instalando Peepitos" vaya contando lo que pasa.
+                    if (info != null) {
+                        ps.Streams.Information.DataAdded += (s, e) => {
                             try {
                                 // e.Index points at the record just added. A null message is
                                 // turned into an empty string, and empty ones are not reported.
                                 string msg = ps.Streams.Information[e.Index].MessageData == null ? "" : ps.Streams.Information[e.Index].MessageData.ToString();
-                                if (info != null && msg.Length > 0) info(msg);
+                                if (msg.Length > 0) info(msg);
                             } catch (Exception) {}
                         };
-                        ps.Streams.Information.DataAdded += onInfo;
                     }
 
                     try {
