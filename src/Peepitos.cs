@@ -419,8 +419,6 @@ namespace Peepitos
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
-            // Without a control box the user can't close the window halfway. Only Cerrar closes
-            // it.
             ControlBox = false;          // no me la cierran a medias
             BackColor = Color.White;
             Font = new Font("Segoe UI", 10F);
@@ -455,7 +453,6 @@ namespace Peepitos
             Controls.Add(estado);
 
             ProgressBar barra = new ProgressBar();
-            // Marquee style shows activity without claiming a percentage.
             barra.Style = ProgressBarStyle.Marquee;   // una raya corriendo: no cuento porcentajes que no son ciertos
             barra.MarqueeAnimationSpeed = 30;
             barra.Location = new Point(20, 100); barra.Size = new Size(400, 16);
